@@ -1,0 +1,28 @@
+// Runs the hosts' part (World.Start), then uses and prints what the plug-in made.
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using HarmonyLib;
+using UnityEngine;
+using static World;
+
+World.Start();
+Console.WriteLine($"{RingsPlugin.RingIds.Count} rings; patched: {string.Join(", ", Harmony.GetAllPatchedMethods().Select(m => m.Name))}");
+foreach (SE_Stats e in ObjectDB.instance.m_StatusEffects.Cast<SE_Stats>())
+    Console.WriteLine($"{e.name} '{e.m_name}' ttl {e.m_ttl} icon {e.m_icon?.rect.width}");
+foreach (var (i, s) in ObjectDB.instance.m_items.Skip(10).Select(i => (i.name, Shared(i.name))))
+    Console.WriteLine($"{i}{(RingsPlugin.RingIds.Contains(i) ? " (ring)" : "")}: {s.m_itemType} equip {s.m_equipStatusEffect?.name} set {s.m_setStatusEffect?.name} {Mat(i).name}");
+foreach (Recipe r in ObjectDB.instance.m_recipes)
+    Console.WriteLine($"{r.name}: {r.m_amount} at {r.m_craftingStation.name} {r.m_minStationLevel} from {string.Join(", ", r.m_resources.Select(q => $"{q.m_amount} {q.m_resItem.name}"))}");
+Material m = Mat("MithrilHelmet");
+Console.WriteLine($"{m.name}: gloss {m.GetFloat("_Glossiness")} {m.GetTexture("_MainTex").name}; BeltStrength keeps {Mat("BeltStrength").name}");
+
+public static class World
+{
+    // BepInEx creates the plug-in once; the game starts twice, as a second world load does.
+    public static void Start() { new GameObject("BepInEx_Manager").AddComponent<RingsPlugin>(); Game.Start(); Game.Start(); }
+    public static GameObject Prefab(string name) => Jotunn.Managers.PrefabManager.Instance.GetPrefab(name);
+    public static T Get<T>(string name) => Prefab(name).GetComponent<T>();
+    public static ItemDrop.ItemData.SharedData Shared(string name) => Get<ItemDrop>(name).m_itemData.m_shared;
+    public static Material Mat(string name) => Prefab(name).GetComponentsInChildren<Renderer>()[0].sharedMaterials[0];
+}

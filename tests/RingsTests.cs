@@ -1,0 +1,61 @@
+using System;
+using System.Linq;
+using HarmonyLib;
+using Newtonsoft.Json.Linq;
+using UnityEngine;
+using Xunit;
+using static World;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+public class RingsTests
+{
+    static RingsTests() => World.Start();
+
+    [Fact]
+    public void StartCollectsRingsAndPatches() => Assert.Equal((20, 3), (RingsPlugin.RingIds.Count, Harmony.GetAllPatchedMethods().Count()));
+    [Fact]
+    public void EffectsAreInObjectDB()
+    {
+        var fx = ObjectDB.instance.m_StatusEffects.Cast<SE_Stats>().ToDictionary(e => e.name);
+        SE_Stats fire = fx["SE_RingFire"], life = fx["SE_RingLife"];
+        Assert.Equal(("Ring of Fire", 0f, 8f, 0.1f, HitData.DamageType.Fire, 600f, 1.5f), (fire.m_name, fire.m_ttl, fire.m_icon.rect.width, fire.m_percentigeDamageModifiers.m_fire, fire.m_mods[0].m_type, life.m_ttl, life.m_healthRegenMultiplier));
+    }
+    [Fact]
+    public void ItemsAreClonesWithTheirOwnData()
+    {
+        var (helmet, sword) = (Shared("MithrilHelmet"), Shared("MithrilSword"));
+        Assert.Equal((40, "SE_RingFire", 4f, 0.5f, null), (ObjectDB.instance.m_items.Count, Shared("RingFire1").m_equipStatusEffect.name, Shared("Mithril").m_icons[0].rect.width, Prefab("MithrilNugget").transform.Find("attach").localScale.x, Shared("BeltStrength").m_equipStatusEffect));
+        Assert.Equal((24f, HitData.DamageType.Frost, HitData.DamageType.Fire, 3, 70f, 10f, Attack.AttackType.Vertical), (helmet.m_armor, helmet.m_damageModifiers[0].m_type, Shared("MithrilChest").m_damageModifiers[0].m_type,
+            Shared("MithrilLegs").m_setSize, sword.m_damages.m_slash, sword.m_damages.m_damage, sword.m_secondaryAttack.m_attackType));
+    }
+    [Fact]
+    public void RecipesResolveToPrefabs()
+    {
+        Recipe r = ObjectDB.instance.m_recipes.Single(r => r.m_item == Get<ItemDrop>("MithrilNugget"));
+        Assert.Equal((28, Get<CraftingStation>("forge"), 2, 5, Get<ItemDrop>("Silver"), false), (ObjectDB.instance.m_recipes.Count, r.m_craftingStation, r.m_minStationLevel, r.m_amount, r.m_resources[1].m_resItem, r.m_resources[1].m_recover));
+    }
+    [Fact]
+    public void MaterialsAreOwnCopiesWithMithrilTint()
+    {
+        Material m = Mat("MithrilHelmet");
+        Assert.Equal((0.3f, 0.86f, 0.85f, "Textures.mithril.png", 1, false, "metal"), (m.GetColor("_EmissionColor").b, m.GetColor("_Color").r, m.GetFloat("_Glossiness"),
+            m.GetTexture("_MainTex").name, m.GetTexture("_BumpMap").width, m == Mat("MithrilChest"), Mat("BeltStrength").name));
+    }
+    [Fact]
+    public void BadEntriesThrowAndUnknownSetEffectOrNullValueLeaveTheClone()
+    {
+        // Registers one item, T1, through a plug-in whose file holds only it.
+        ItemDrop.ItemData.SharedData Register(string item)
+        {
+            RingsPlugin plugin = new RingsPlugin();
+            AccessTools.Field(typeof(RingsPlugin), "data").SetValue(plugin, JObject.Parse($"{{Effects:[],Items:[{{name:'T1',{item}}}],Recipes:[],Materials:[]}}"));
+            AccessTools.MethodDelegate<Action>(AccessTools.Method(typeof(RingsPlugin), "RegisterItems"), plugin)();
+            return Shared("T1");
+        }
+        Assert.Throws<ArgumentException>(() => Register("clonePrefabName:'BeltStrength',m_itemType:'Bogus'"));
+        Assert.StartsWith("Missing native equip effect", Assert.Throws<InvalidOperationException>(() => Register("clonePrefabName:'BeltStrength',SE_Equip:{EffectName:'Nope'}")).Message);
+        Assert.Equal("Unknown material Nope", Assert.Throws<Exception>(() => Register("clonePrefabName:'BeltStrength',material:'Nope'")).Message);
+        Assert.Equal((24f, "SE_MithrilSet"), Register("clonePrefabName:'MithrilHelmet',armor:null,SE_SET_Equip:{EffectName:'Nope'}") is var s ? (s.m_armor, s.m_setStatusEffect.name) : default);
+    }
+}
