@@ -16,6 +16,12 @@ foreach (Recipe r in ObjectDB.instance.m_recipes)
     Console.WriteLine($"{r.name}: {r.m_amount} at {r.m_craftingStation.name} {r.m_minStationLevel} from {string.Join(", ", r.m_resources.Select(q => $"{q.m_amount} {q.m_resItem.name}"))}");
 Material m = Mat("MithrilHelmet");
 Console.WriteLine($"{m.name}: gloss {m.GetFloat("_Glossiness")} {m.GetTexture("_MainTex").name}; BeltStrength keeps {Mat("BeltStrength").name}");
+Destructible rock = Get<Destructible>("MineRock_Mithril");
+Console.WriteLine($"{rock.name}: tier {rock.m_minToolTier} health {rock.m_health} '{Get<HoverText>(rock.name).m_text}' {Mat(rock.name).name} " +
+    $"in {Jotunn.Managers.ZoneManager.Instance.GetCustomVegetation(rock.name).Config.Biome}, drops {Ore(Get<DropOnDestroyed>(rock.name).m_dropWhenDestroyed.GetDropList())} ore");
+Pickable p = Get<Pickable>("Pickable_MithrilOre");
+Console.WriteLine($"{p.name}: {p.m_amount} {p.m_itemPrefab.name} respawn {p.m_respawnTimeMinutes} '{p.m_overrideName}' {Mat(p.name).name}");
+Console.WriteLine("blastfurnace after two starts: " + string.Join(", ", Get<Smelter>("blastfurnace").m_conversion.Select(c => c.m_from.name + " -> " + c.m_to.name)));
 
 public static class World
 {
@@ -25,4 +31,5 @@ public static class World
     public static T Get<T>(string name) => Prefab(name).GetComponent<T>();
     public static ItemDrop.ItemData.SharedData Shared(string name) => Get<ItemDrop>(name).m_itemData.m_shared;
     public static Material Mat(string name) => Prefab(name).GetComponentsInChildren<Renderer>()[0].sharedMaterials[0];
+    public static int Ore(IEnumerable<GameObject> drops) => drops.Count(g => g.name == "MithrilOre");
 }

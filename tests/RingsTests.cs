@@ -58,4 +58,24 @@ public class RingsTests
         Assert.Equal("Unknown material Nope", Assert.Throws<Exception>(() => Register("clonePrefabName:'BeltStrength',material:'Nope'")).Message);
         Assert.Equal((24f, "SE_MithrilSet"), Register("clonePrefabName:'MithrilHelmet',armor:null,SE_SET_Equip:{EffectName:'Nope'}") is var s ? (s.m_armor, s.m_setStatusEffect.name) : default);
     }
+    [Fact]
+    public void DepositIsARetunedObsidianClone()
+    {
+        Destructible d = Get<Destructible>("MineRock_Mithril");
+        Assert.Equal((2, 80f, "Mithril Deposit", Heightmap.Biome.DeepNorth, Mat("SilverOre").GetColor("_EmissionColor"), 0, "metal", "silver_ore"), (d.m_minToolTier, d.m_health, Get<HoverText>(d.name).m_text,
+            Jotunn.Managers.ZoneManager.Instance.GetCustomVegetation(d.name).Config.Biome, Mat(d.name).GetColor("_EmissionColor"), Get<Destructible>("MineRock_Obsidian").m_minToolTier, Mat("MineRock_Obsidian").name, Mat("SilverOre").name));
+        Assert.InRange(Ore(Get<DropOnDestroyed>(d.name).m_dropWhenDestroyed.GetDropList()), 3, 6);
+    }
+    [Fact]
+    public void PickableGivesOneMithrilOre()
+    {
+        Pickable p = Get<Pickable>("Pickable_MithrilOre");
+        Assert.Equal((1, Prefab("MithrilOre"), 0f, "Mithril Ore", "MithrilOre_Mat", 3), (p.m_amount, p.m_itemPrefab, p.m_respawnTimeMinutes, p.m_overrideName, Mat(p.name).name, Get<Pickable>("Pickable_Obsidian").m_amount));
+    }
+    [Fact]
+    public void BlastFurnaceSmeltsMithrilOreOnceAfterTwoStarts()
+    {
+        Smelter.ItemConversion c = Assert.Single(Get<Smelter>("blastfurnace").m_conversion);
+        Assert.Equal((Get<ItemDrop>("MithrilOre"), Get<ItemDrop>("Mithril")), (c.m_from, c.m_to));
+    }
 }
