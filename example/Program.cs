@@ -22,6 +22,8 @@ Console.WriteLine($"{rock.name}: tier {rock.m_minToolTier} health {rock.m_health
 Pickable p = Get<Pickable>("Pickable_MithrilOre");
 Console.WriteLine($"{p.name}: {p.m_amount} {p.m_itemPrefab.name} respawn {p.m_respawnTimeMinutes} '{p.m_overrideName}' {Mat(p.name).name}");
 Console.WriteLine("blastfurnace after two starts: " + string.Join(", ", Get<Smelter>("blastfurnace").m_conversion.Select(c => c.m_from.name + " -> " + c.m_to.name)));
+Console.WriteLine($"Golem drop lists of 1000 with MithrilOre: mountains {GolemLists("StoneGolem", 200)}, meadows {GolemLists("StoneGolem", 10)}; troll {GolemLists("Troll", 200)}");
+Console.WriteLine($"MithrilOre from 4000 areas: silver rock {BreakRocks("rock3_silver")}, coast rock {BreakRocks("rock4_coast")}; 4000 silver lists {Ore(Enumerable.Range(0, 4000).SelectMany(_ => Get<MineRock5>("rock3_silver").m_dropItems.GetDropList()))}");
 
 public static class World
 {
@@ -32,4 +34,17 @@ public static class World
     public static ItemDrop.ItemData.SharedData Shared(string name) => Get<ItemDrop>(name).m_itemData.m_shared;
     public static Material Mat(string name) => Prefab(name).GetComponentsInChildren<Renderer>()[0].sharedMaterials[0];
     public static int Ore(IEnumerable<GameObject> drops) => drops.Count(g => g.name == "MithrilOre");
+    public static int GolemLists(string name, float altitude)
+    {
+        GameObject c = UnityEngine.Object.Instantiate(Prefab("StoneGolem")); c.name = name; c.transform.position = new Vector3(0, altitude, 0);
+        return Enumerable.Range(0, 1000).Count(_ => Ore(c.GetComponent<CharacterDrop>().GenerateDropList().Select(d => d.Key)) > 0);
+    }
+    // Breaks all 8 areas of 500 rocks and counts the MithrilOre spawned.
+    public static int BreakRocks(string name)
+    {
+        Game.Spawned.Clear();
+        foreach (MineRock5 r in Enumerable.Range(0, 500).Select(_ => UnityEngine.Object.Instantiate(Prefab(name)).GetComponent<MineRock5>()))
+            for (int a = 0; a < 8; ++a) r.DamageArea(a, new HitData { m_damage = new HitData.DamageTypes { m_pickaxe = 60 } });
+        return Ore(Game.Spawned);
+    }
 }

@@ -70,12 +70,27 @@ public class RingsTests
     public void PickableGivesOneMithrilOre()
     {
         Pickable p = Get<Pickable>("Pickable_MithrilOre");
-        Assert.Equal((1, Prefab("MithrilOre"), 0f, "Mithril Ore", "MithrilOre_Mat", 3), (p.m_amount, p.m_itemPrefab, p.m_respawnTimeMinutes, p.m_overrideName, Mat(p.name).name, Get<Pickable>("Pickable_Obsidian").m_amount));
+        Assert.Equal((1, Prefab("MithrilOre"), 0f, "Mithril Ore", "MithrilOre_Mat", 3, "metal"), (p.m_amount, p.m_itemPrefab, p.m_respawnTimeMinutes, p.m_overrideName, Mat(p.name).name, Get<Pickable>("Pickable_Obsidian").m_amount, Mat("Pickable_Obsidian").name));
     }
     [Fact]
     public void BlastFurnaceSmeltsMithrilOreOnceAfterTwoStarts()
     {
         Smelter.ItemConversion c = Assert.Single(Get<Smelter>("blastfurnace").m_conversion);
         Assert.Equal((Get<ItemDrop>("MithrilOre"), Get<ItemDrop>("Mithril")), (c.m_from, c.m_to));
+    }
+    [Fact]
+    public void StoneGolemsInTheMountainsSometimesDropMithril()
+    {
+        UnityEngine.Random.InitState(1);
+        Assert.Equal((true, 0, 0), (GolemLists("StoneGolem", 200) is > 30 and < 70, GolemLists("StoneGolem", 10), GolemLists("Troll", 200)));
+    }
+    [Fact]
+    public void SilverRocksSometimesDropMithrilWhileDamaged()
+    {
+        UnityEngine.Random.InitState(1);
+        Assert.Equal((true, 0), (BreakRocks("rock3_silver") is > 8 and < 35, BreakRocks("rock4_coast")));
+        MineRock5 rock = Get<MineRock5>("rock3_silver");
+        Assert.Throws<IndexOutOfRangeException>(() => rock.DamageArea(8, new HitData()));
+        Assert.Equal(0, Ore(Enumerable.Range(0, 4000).SelectMany(_ => rock.m_dropItems.GetDropList())));
     }
 }
