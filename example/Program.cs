@@ -10,7 +10,7 @@ World.Start();
 Console.WriteLine($"{RingsPlugin.RingIds.Count} rings; patched: {string.Join(", ", Harmony.GetAllPatchedMethods().Select(m => m.Name))}");
 foreach (SE_Stats e in ObjectDB.instance.m_StatusEffects.Cast<SE_Stats>())
     Console.WriteLine($"{e.name} '{e.m_name}' ttl {e.m_ttl} icon {e.m_icon?.rect.width}");
-foreach (var (i, s) in ObjectDB.instance.m_items.Skip(10).Select(i => (i.name, Shared(i.name))))
+foreach (var (i, s) in ObjectDB.instance.m_items.Except(Game.Prefabs).Select(i => (i.name, Shared(i.name))))
     Console.WriteLine($"{i}{(RingsPlugin.RingIds.Contains(i) ? " (ring)" : "")}: {s.m_itemType} equip {s.m_equipStatusEffect?.name} set {s.m_setStatusEffect?.name} {Mat(i).name}");
 foreach (Recipe r in ObjectDB.instance.m_recipes)
     Console.WriteLine($"{r.name}: {r.m_amount} at {r.m_craftingStation.name} {r.m_minStationLevel} from {string.Join(", ", r.m_resources.Select(q => $"{q.m_amount} {q.m_resItem.name}"))}");
@@ -39,12 +39,12 @@ public static class World
         GameObject c = UnityEngine.Object.Instantiate(Prefab("StoneGolem")); c.name = name; c.transform.position = new Vector3(0, altitude, 0);
         return Enumerable.Range(0, 1000).Count(_ => Ore(c.GetComponent<CharacterDrop>().GenerateDropList().Select(d => d.Key)) > 0);
     }
-    // Breaks all 8 areas of 500 rocks and counts the MithrilOre spawned.
+    // Breaks every area of 500 rocks and counts the MithrilOre spawned.
     public static int BreakRocks(string name)
     {
         Game.Spawned.Clear();
         foreach (MineRock5 r in Enumerable.Range(0, 500).Select(_ => UnityEngine.Object.Instantiate(Prefab(name)).GetComponent<MineRock5>()))
-            for (int a = 0; a < 8; ++a) r.DamageArea(a, new HitData { m_damage = new HitData.DamageTypes { m_pickaxe = 60 } });
+            for (int a = 0; a < r.m_areaHealth.Length; ++a) r.DamageArea(a, new HitData { m_damage = new HitData.DamageTypes { m_pickaxe = 60 } });
         return Ore(Game.Spawned);
     }
 }

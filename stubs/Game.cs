@@ -31,8 +31,8 @@ public static class Game
             Renderer r = new GameObject("attach").AddComponent<Renderer>(); r.transform.SetParent(g.transform); r.sharedMaterials = new[] { name == "SilverOre" ? ore : metal };
             return g.AddComponent<T>();
         }
-        foreach (string n in new[] { "HelmetIron", "ArmorIronChest", "ArmorIronLegs", "BeltStrength", "SwordSilver", "ShieldSilver", "Silver", "SilverOre", "Obsidian", "Stone" }) Add<ItemDrop>(n);
-        GameObject silverOre = Prefabs[7], obsidian = Prefabs[8], stone = Prefabs[9];
+        foreach (string n in new[] { "HelmetIron", "ArmorIronChest", "ArmorIronLegs", "BeltStrength", "SwordSilver", "ShieldSilver", "Silver" }) Add<ItemDrop>(n);
+        GameObject silverOre = Add<ItemDrop>("SilverOre").gameObject, obsidian = Add<ItemDrop>("Obsidian").gameObject, stone = Add<ItemDrop>("Stone").gameObject;
         Add<CraftingStation>("forge"); Add<Smelter>("blastfurnace");
         Add<Destructible>("MineRock_Obsidian").gameObject.AddComponent<DropOnDestroyed>().gameObject.AddComponent<HoverText>().m_text = "$obsidian";
         Pickable pickable = Add<Pickable>("Pickable_Obsidian");

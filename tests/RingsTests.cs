@@ -56,7 +56,8 @@ public class RingsTests
         Assert.Throws<ArgumentException>(() => Register("clonePrefabName:'BeltStrength',m_itemType:'Bogus'"));
         Assert.StartsWith("Missing native equip effect", Assert.Throws<InvalidOperationException>(() => Register("clonePrefabName:'BeltStrength',SE_Equip:{EffectName:'Nope'}")).Message);
         Assert.Equal("Unknown material Nope", Assert.Throws<Exception>(() => Register("clonePrefabName:'BeltStrength',material:'Nope'")).Message);
-        Assert.Equal((24f, "SE_MithrilSet"), Register("clonePrefabName:'MithrilHelmet',armor:null,SE_SET_Equip:{EffectName:'Nope'}") is var s ? (s.m_armor, s.m_setStatusEffect.name) : default);
+        var s = Register("clonePrefabName:'MithrilHelmet',armor:null,SE_SET_Equip:{EffectName:'Nope'}");
+        Assert.Equal((24f, "SE_MithrilSet"), (s.m_armor, s.m_setStatusEffect.name));
     }
     [Fact]
     public void DepositIsARetunedObsidianClone()
