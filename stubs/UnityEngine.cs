@@ -4,6 +4,7 @@ using System.Buffers.Binary;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.CompilerServices;
 
 namespace UnityEngine;
 
@@ -24,7 +25,7 @@ public class Object
         {
             if (o == null || o is string || o.GetType().IsPrimitive || o.GetType().IsEnum || o is Object u && !inside.Contains(u)) return o;
             if (copies.TryGetValue(o, out object c)) return c;
-            copies[o] = c = o is Array a ? a.Clone() : typeof(object).GetMethod("MemberwiseClone", Members).Invoke(o, null);
+            copies[o] = c = o is Array a ? a.Clone() : RuntimeHelpers.GetUninitializedObject(o.GetType());
             if (c is Object n) all.Add(n);
             if (c is Array array) for (int i = 0; i < array.Length; ++i) array.SetValue(Copy(array.GetValue(i)), i);
             else for (Type t = o.GetType(); t != null; t = t.BaseType)
